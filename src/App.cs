@@ -54,9 +54,9 @@ namespace EvvaTix
                         {
                             // One document on the default printer, within the margins.
                             var doc = new PrintDocument();
-                            doc.PrintPage += (o, e) => e.Graphics.DrawString(text,
-                                new Font(FontFamily.GenericMonospace, 12), Brushes.Black, e.MarginBounds);
-                            doc.Print();
+                            var f = new Font(FontFamily.GenericMonospace, 12);
+                            doc.PrintPage += (o, e) => e.Graphics.DrawString(text, f, Brushes.Black, e.MarginBounds);
+                            using (f) doc.Print();
                             (status, r) = (200, new { printed = true });
                         }
                     }
